@@ -74,7 +74,7 @@ internal sealed class MainWindow : Form
         _status.Location = new Point(54, 20);
         header.Controls.Add(_status);
         Controls.Add(header);
-        header.BringToFront();
+        header.SendToBack();
 
         // Force the handle now so InvokeRequired works before anything is shown.
         _ = Handle;
@@ -152,8 +152,8 @@ internal sealed class MainWindow : Form
         // The 48-pixel top padding keeps the list clear of the title label placed at y = 14.
         var holder = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 48, 16, 16) };
         holder.Controls.Add(_historyList);
-        page.Controls.Add(holder);
         page.Controls.Add(title);
+        page.Controls.Add(holder);
         LoadHistory();
         return page;
     }
@@ -192,8 +192,8 @@ internal sealed class MainWindow : Form
         // a Panel with padding gives both room.
         var holder = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 44, 16, 16) };
         holder.Controls.Add(_terms);
-        page.Controls.Add(holder);
         page.Controls.Add(note);
+        page.Controls.Add(holder);
         return page;
     }
 
@@ -234,8 +234,8 @@ internal sealed class MainWindow : Form
 
         var holder = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 44, 16, 16) };
         holder.Controls.Add(_snips);
-        page.Controls.Add(holder);
         page.Controls.Add(note);
+        page.Controls.Add(holder);
         return page;
     }
 

@@ -163,12 +163,13 @@ static class Program {
         }
 
         _service = new DictationService();
+        // Subscribed before MainWindow's handler, which reloads the list, so the entry is there first.
+        _service.OnDictation += (text, app) => History.Add(new Entry(DateTime.UtcNow, text, app, 0));
         _orb = new OrbWindow();
         _window = new MainWindow(_service);
         // State changes can arrive off the UI thread, so they are marshalled onto the orb's
         // thread.
         _service.OnStateChanged += s => UiThread.Post(_orb, () => _orb.SetState(s));
-        _service.OnDictation += (text, app) => History.Add(new Entry(DateTime.UtcNow, text, app, 0));
         _orb.OnTap = () => _service.Toggle();
         _orb.OnMenu = where => _tray?.ContextMenuStrip?.Show(where);
         _orb.LevelSource = () => _service.Level;
