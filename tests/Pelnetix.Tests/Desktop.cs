@@ -54,13 +54,16 @@ static class Desktop
 public sealed class Terminal : IDisposable
 {
     private readonly string _typed = Path.GetTempFileName();
+    private readonly string _title = "pelnetix-" + Guid.NewGuid().ToString("N");
     private readonly Process _xterm;
 
     public Terminal()
     {
-        _xterm = Desktop.Start("xterm", $"-T pelnetix-test -e sh -c \"stty -icanon; exec cat > {_typed}\"");
-        Desktop.Xdotool("search --sync --name pelnetix-test windowfocus");
+        _xterm = Desktop.Start("xterm", $"-T {_title} -e sh -c \"stty -icanon; exec cat > {_typed}\"");
+        Focus();
     }
+
+    public void Focus() => Assert.True(Desktop.Xdotool($"search --sync --onlyvisible --name {_title} windowfocus"));
 
     /// <summary>Waits until what was typed ends with text.</summary>
     public void Shows(string text)

@@ -25,6 +25,7 @@ public class ProgramTests(Terminal terminal) : IClassFixture<Terminal>
         {
             Assert.True(Desktop.Xdotool("search --sync --name ^Pelnetix$"));
             Thread.Sleep(1500);
+            terminal.Focus();  // from wherever the message box left it
             Desktop.Xdotool("keydown Alt_R sleep 2 keyup Alt_R");
 
             terminal.Shows("hello world.");
