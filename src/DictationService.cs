@@ -118,6 +118,7 @@ internal sealed class DictationService : IDisposable
     {
         _handsFree = handsFree;
         _discard = false;
+        _level = -80;
         _recording = true;
         SetState(State.Recording);
         Log(handsFree ? "Recording, hands-free." : "Recording.");
