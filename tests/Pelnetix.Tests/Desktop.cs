@@ -103,6 +103,14 @@ sealed class Session : IDisposable
         }
     }
 
+    /// <summary>Starts a recording with Toggle and ends it 1.2 s later, long enough for whisper.</summary>
+    public void TapTheOrbTwice()
+    {
+        Service.Toggle();
+        Thread.Sleep(1200);
+        Service.Toggle();
+    }
+
     public void ExpectNoMoreStates(int milliseconds) =>
         Assert.False(_states.TryTake(out var got, milliseconds), $"unexpected {got}");
 

@@ -86,11 +86,8 @@ public class DictationServiceTests(Terminal terminal) : IClassFixture<Terminal>
         using var run = new Session(Models.Hello);
         run.Expect(Loading, Idle);
 
-        run.Service.Toggle();
-        run.Expect(Recording);
-        Thread.Sleep(1200);
-        run.Service.Toggle();
-        run.Expect(Transcribing, Idle);
+        run.TapTheOrbTwice();
+        run.Expect(Recording, Transcribing, Idle);
         Assert.Equal("hello world.", run.Dictation?.Text);
     }
 
@@ -101,9 +98,7 @@ public class DictationServiceTests(Terminal terminal) : IClassFixture<Terminal>
         using var run = new Session(Models.Hello);
         run.Expect(Loading, Idle);
 
-        run.Service.Toggle();
-        Thread.Sleep(1200);
-        run.Service.Toggle();
+        run.TapTheOrbTwice();
         run.Expect(Recording, Transcribing, Idle);
 
         Assert.Equal("Kind regards.", run.Dictation?.Text);
@@ -116,9 +111,7 @@ public class DictationServiceTests(Terminal terminal) : IClassFixture<Terminal>
         using var run = new Session(Models.Empty);
         run.Expect(Loading, Idle);
 
-        run.Service.Toggle();
-        Thread.Sleep(1200);
-        run.Service.Toggle();
+        run.TapTheOrbTwice();
         run.Expect(Recording, Transcribing, Idle);
 
         Assert.Null(run.Dictation);
@@ -152,9 +145,7 @@ public class DictationServiceTests(Terminal terminal) : IClassFixture<Terminal>
         run.Expect(Loading, Idle);
         Assert.Contains(run.Log, l => l.StartsWith("The keyboard hook could not be installed"));
 
-        run.Service.Toggle();
-        Thread.Sleep(1200);
-        run.Service.Toggle();
+        run.TapTheOrbTwice();
         run.Expect(Recording, Transcribing, Idle);
         Assert.Equal("hello world.", run.Dictation?.Text);
     }
