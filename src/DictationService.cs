@@ -182,12 +182,12 @@ internal sealed class DictationService : IDisposable
             waveInStart(wave);
             while (_recording)
             {
-                foreach (nint h in headers) Take(wave, h, pcm, requeue: true);
+                foreach (nint h in headers) Take(wave, h, size, pcm, requeue: true);
                 Thread.Sleep(10);
             }
             // Reset hands back the buffers still queued, with what they hold so far.
             waveInReset(wave);
-            foreach (nint h in headers) Take(wave, h, pcm, requeue: false);
+            foreach (nint h in headers) Take(wave, h, size, pcm, requeue: false);
         }
         finally
         {
@@ -200,7 +200,7 @@ internal sealed class DictationService : IDisposable
         }
     }
 
-    private void Take(nint wave, nint h, List<short> pcm, bool requeue)
+    private void Take(nint wave, nint h, int size, List<short> pcm, bool requeue)
     {
         var header = Marshal.PtrToStructure<WaveHdr>(h);
         if ((header.dwFlags & WHDR_DONE) == 0) return;
@@ -213,7 +213,7 @@ internal sealed class DictationService : IDisposable
             double rms = Math.Sqrt(samples.Average(s => (double)s * s)) / 32768;
             _level = (float)Math.Max(-80, 20 * Math.Log10(rms));
         }
-        if (requeue) waveInAddBuffer(wave, h, Marshal.SizeOf<WaveHdr>());
+        if (requeue) waveInAddBuffer(wave, h, size);
     }
 
     private void Transcribe(List<short> pcm)
