@@ -218,8 +218,8 @@ internal sealed class MainWindow : Form
         _snips.AcceptsTab = true;
         // The file is shown as is; a missing file gives an empty box.
         _snips.Text = File.Exists(file) ? File.ReadAllText(file) : "";
-        // The whole text is written when the box loses focus. If the write fails it is ignored,
-        // and the edits remain only in the box.
+        // The whole text is written when the box loses focus. If the write fails the user is told,
+        // and the edits remain in the box.
         _snips.Leave += (_, _) =>
         {
             try
@@ -229,7 +229,11 @@ internal sealed class MainWindow : Form
                 Directory.CreateDirectory(Path.GetDirectoryName(file)!);
                 File.WriteAllText(file, _snips.Text);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"The snippets could not be saved.\n\n{ex.Message}", "Pelnetix",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         };
 
         var holder = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 44, 16, 16) };

@@ -40,9 +40,11 @@ sealed class OrbWindow : Form {
         Location = new Point(wa.Right - 96, wa.Bottom - 96);
 
         // Runs at about 30 frames a second; the phase always advances, but repainting happens only
-        // while recording or transcribing, so an idle orb costs no redraws.
+        // while recording or transcribing, so an idle orb costs no redraws. It wraps at 710, a whole
+        // number of ring cycles and, to 0.0002 rad, of pulse cycles (3 * 710 ~ 339 * 2pi), so it
+        // never grows past where a float step of 0.06 is lost.
         _tick.Tick += (_, _) => {
-            _phase += 0.06f;
+            _phase = (_phase + 0.06f) % 710f;
             if (LevelSource is not null) _level = LevelSource();
             if (_state is DictationService.State.Recording or DictationService.State.Transcribing)
                 Invalidate();
