@@ -4,7 +4,7 @@
  * file into libuser32.so, libkernel32.so and libwinmm.so beside Pelnetix.exe, where Mono looks
  * "user32.dll", "kernel32.dll" and "winmm.dll" up.
  *
- * - The low-level keyboard hook: a thread a hook watches the X keyboard and calls the hook
+ * - The low-level keyboard hook: a thread for each hook watches the X keyboard and calls the hook
  *   procedure for the keys that HotkeyMonitor knows, so `xdotool keydown Alt_R` is Right Alt held.
  * - SendInput: KEYEVENTF_UNICODE keystrokes, typed into the focused X window through XTest.
  * - GetForegroundWindow and GetWindowThreadProcessId: the window with the X input focus, and the
